@@ -1,0 +1,7 @@
+namespace FormPlugin_AffiliatePatient
+{
+    public partial class Install
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}
