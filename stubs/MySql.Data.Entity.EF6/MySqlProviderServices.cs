@@ -78,15 +78,19 @@ namespace MySql.Data.MySqlClient
         private const string Manifest = @"<ProviderManifest Namespace=""MySQL"" xmlns=""http://schemas.microsoft.com/ado/2006/04/edm/providermanifest""><Types>
   <Type Name=""int"" PrimitiveTypeKind=""Int32"" />
   <Type Name=""bool"" PrimitiveTypeKind=""Boolean"" />
-  <Type Name=""datetime"" PrimitiveTypeKind=""DateTime"" />
+  <Type Name=""datetime"" PrimitiveTypeKind=""DateTime""><FacetDescriptions>
+    <Precision DefaultValue=""0"" Constant=""true"" />
+  </FacetDescriptions></Type>
   <Type Name=""varchar"" PrimitiveTypeKind=""String""><FacetDescriptions>
     <MaxLength Minimum=""1"" Maximum=""65535"" DefaultValue=""255"" Constant=""false"" />
     <Unicode DefaultValue=""true"" Constant=""true"" /><FixedLength DefaultValue=""false"" Constant=""true"" />
   </FacetDescriptions></Type>
   <Type Name=""longtext"" PrimitiveTypeKind=""String""><FacetDescriptions>
+    <MaxLength DefaultValue=""2147483647"" Constant=""true"" />
     <Unicode DefaultValue=""true"" Constant=""true"" /><FixedLength DefaultValue=""false"" Constant=""true"" />
   </FacetDescriptions></Type>
   <Type Name=""longblob"" PrimitiveTypeKind=""Binary""><FacetDescriptions>
+    <MaxLength DefaultValue=""2147483647"" Constant=""true"" />
     <FixedLength DefaultValue=""false"" Constant=""true"" />
   </FacetDescriptions></Type>
 </Types></ProviderManifest>";
