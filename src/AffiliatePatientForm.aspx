@@ -27,9 +27,11 @@
             <div><span class="label">Email</span> <asp:Label ID="lblPatientEmail" runat="server" /></div>
             <div><span class="label">Employer</span> <asp:Label ID="lblEmployer" runat="server" /></div>
             <asp:ListView ID="lstvPhoneNumbers" runat="server">
+                <LayoutTemplate><asp:PlaceHolder ID="itemPlaceholder" runat="server" /></LayoutTemplate>
                 <ItemTemplate><div class="phone-number"><%# Eval("PhoneNumberType") %>: <%# Eval("Number") %></div></ItemTemplate>
             </asp:ListView>
             <asp:ListView ID="lstvAddresses" runat="server">
+                <LayoutTemplate><asp:PlaceHolder ID="itemPlaceholder" runat="server" /></LayoutTemplate>
                 <ItemTemplate><div class="address"><%# Eval("AddressType") %>: <%# Eval("Street1") %>, <%# Eval("Street2") %>, <%# Eval("City") %>, <%# Eval("State") %> <%# Eval("PostalCode") %>, <%# Eval("Country") %></div></ItemTemplate>
             </asp:ListView>
             <div><span class="label">Insurance carrier</span> <asp:Label ID="lblInsuranceCarrier" runat="server" /></div>

@@ -5,12 +5,15 @@ using MySql.Data.Entity;
 
 namespace FormPlugin_AffiliatePatient
 {
-    /// <summary>The plug-in's own database, soeaffiliatepatient, named by the connection string of the same name.</summary>
+    /// <summary>
+    /// The plug-in's own database, soeaffiliatepatient, named by the connection string of the same
+    /// name. Migrations may be pointed at another connection, as EF's DbMigrator does.
+    /// </summary>
     [DbConfigurationType(typeof(MySqlEFConfiguration))]
     public class fpAffiliatePatientDbContext : DbContext
     {
         public fpAffiliatePatientDbContext()
-            : base("name=fpAffiliatePatientDbContext")
+            : base("fpAffiliatePatientDbContext")
         {
         }
 
