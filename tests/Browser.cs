@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text.RegularExpressions;
@@ -76,12 +77,9 @@ namespace FormPlugin_AffiliatePatient.Tests
         /// <summary>The text of the label with this ID.</summary>
         public string Text(string id) => HttpUtility.HtmlDecode(Regex.Match(Html, "id=\"" + id + "\">(.*?)</span>").Groups[1].Value);
 
-        /// <summary>The error shown at the first field whose ID matches the pattern, or "".</summary>
-        public string ErrorAt(string idPattern)
-        {
-            var field = Regex.Match(Html, "id=\"" + idPattern + "\">(.*?)</div>", RegexOptions.Singleline).Groups[1].Value;
-            return HttpUtility.HtmlDecode(Regex.Match(field, "class=\"error\">(.*?)</span>").Groups[1].Value);
-        }
+        /// <summary>The error given for the first field whose client ID matches the pattern, or "".</summary>
+        public string ErrorAt(string idPattern) =>
+            Regex.Unescape(Regex.Match(Html, "\"" + idPattern + "\",\"((?:[^\"\\\\]|\\\\.)*)\"").Groups[1].Value);
 
         /// <summary>The names of the editor's boxes, a row each, whose names end so.</summary>
         public List<string> Names(string ending) =>
@@ -114,6 +112,8 @@ namespace FormPlugin_AffiliatePatient.Tests
                 values.AddRange(new[] { "txtReferralID", "R-1", "txtSummary", "Chest pain", "lstUrgency", "2", "txtBody", "Seen today" });
             return Click("btnSubmit", values.Concat(changes).ToArray());
         }
+
+        public static string ServerLog => File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../site/run/server.log"));
 
         public static object Scalar(string sql, params object[] values)
         {

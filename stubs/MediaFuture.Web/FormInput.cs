@@ -60,6 +60,10 @@ namespace MediaFuture.Web.FormInput
                 AddFormInputError(fieldClientID, patternMessage);
         }
 
+        /// <summary>
+        /// Each field shows its message; the client script gets every field's ID and message too,
+        /// also of fields the page does not render.
+        /// </summary>
         public void ShowFormInputErrors()
         {
             var fields = Fields(_Page).ToList();
@@ -69,6 +73,8 @@ namespace MediaFuture.Web.FormInput
                 if (field != null)
                     field.ErrorText = error.Value;
             }
+            ScriptManager.RegisterArrayDeclaration(_Page, "formInputErrors", string.Join(",",
+                _Errors.Select(e => HttpUtility.JavaScriptStringEncode(e.Key, true) + "," + HttpUtility.JavaScriptStringEncode(e.Value, true))));
         }
 
         /// <summary>Hands the client script the IDs of the fields shown on the page.</summary>
