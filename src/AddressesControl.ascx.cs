@@ -8,11 +8,8 @@ namespace FormPlugin_AffiliatePatient
 {
     public partial class AddressesControl : RowsEditorControl
     {
-        public class AddressChanges
+        public class AddressChanges : Changes<Address>
         {
-            public List<Address> Added = new List<Address>();
-            public List<Address> Updated = new List<Address>();
-            public List<Address> Deleted = new List<Address>();
         }
 
         protected override Repeater Rows => rptAddresses;
@@ -27,26 +24,17 @@ namespace FormPlugin_AffiliatePatient
 
         public AddressChanges GetAddressChanges()
         {
-            var changes = new AddressChanges();
-            foreach (var row in ReadRows().Where(r => r.Changed))
+            return GetChanges<AddressChanges, Address>(row => new Address
             {
-                var v = row.Values;
-                var address = new Address
-                {
-                    AddressID = row.ID, AddressType = v[0], Street1 = v[1], Street2 = v[2], City = v[3], State = v[4], PostalCode = v[5], Country = v[6]
-                };
-                (row.ID == 0 ? changes.Added : row.Removed ? changes.Deleted : changes.Updated).Add(address);
-            }
-            return changes;
+                AddressID = row.ID, AddressType = row.Values[0], Street1 = row.Values[1], Street2 = row.Values[2],
+                City = row.Values[3], State = row.Values[4], PostalCode = row.Values[5], Country = row.Values[6]
+            });
         }
 
         public void EnsureFieldsAreValid(FormInputManager manager)
         {
-            foreach (var row in RowsToCheck())
-            {
-                manager.EnsureFilledIn((TextBox)row.Item.FindControl("txtStreet1"), row.Item.FindControl("fldStreet1").ClientID, "The street is required.");
-                manager.EnsureFilledIn((TextBox)row.Item.FindControl("txtCity"), row.Item.FindControl("fldCity").ClientID, "The city is required.");
-            }
+            EnsureFilledIn(manager, "Street1", "The street is required.");
+            EnsureFilledIn(manager, "City", "The city is required.");
         }
     }
 }

@@ -8,11 +8,8 @@ namespace FormPlugin_AffiliatePatient
 {
     public partial class PhoneNumbersControl : RowsEditorControl
     {
-        public class PhoneNumberChanges
+        public class PhoneNumberChanges : Changes<PhoneNumber>
         {
-            public List<PhoneNumber> Added = new List<PhoneNumber>();
-            public List<PhoneNumber> Updated = new List<PhoneNumber>();
-            public List<PhoneNumber> Deleted = new List<PhoneNumber>();
         }
 
         protected override Repeater Rows => rptPhoneNumbers;
@@ -26,23 +23,14 @@ namespace FormPlugin_AffiliatePatient
 
         public PhoneNumberChanges GetPhoneNumberChanges()
         {
-            var changes = new PhoneNumberChanges();
-            foreach (var row in ReadRows().Where(r => r.Changed))
-            {
-                var phoneNumber = new PhoneNumber { PhoneNumberID = row.ID, PhoneNumberType = row.Values[0], Number = row.Values[1] };
-                (row.ID == 0 ? changes.Added : row.Removed ? changes.Deleted : changes.Updated).Add(phoneNumber);
-            }
-            return changes;
+            return GetChanges<PhoneNumberChanges, PhoneNumber>(row =>
+                new PhoneNumber { PhoneNumberID = row.ID, PhoneNumberType = row.Values[0], Number = row.Values[1] });
         }
 
         public void EnsureFieldsAreValid(FormInputManager manager)
         {
-            foreach (var row in RowsToCheck())
-            {
-                manager.EnsureFilledIn((TextBox)row.Item.FindControl("txtNumber"), row.Item.FindControl("fldNumber").ClientID,
-                    "The phone number is required.", @"^[0-9 ()+.\-]+$",
-                    "The phone number can only contain numbers, spaces, and the following: ()+-.");
-            }
+            EnsureFilledIn(manager, "Number", "The phone number is required.", @"^[0-9 ()+.\-]+$",
+                "The phone number can only contain numbers, spaces, and the following: ()+-.");
         }
     }
 }

@@ -1,7 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web.UI;
 using System.Web.UI.WebControls;
+using MediaFuture.Web.FormInput;
 
 namespace FormPlugin_AffiliatePatient
 {
@@ -12,6 +14,13 @@ namespace FormPlugin_AffiliatePatient
     /// </summary>
     public abstract class RowsEditorControl : UserControl
     {
+        public class Changes<T>
+        {
+            public List<T> Added = new List<T>();
+            public List<T> Updated = new List<T>();
+            public List<T> Deleted = new List<T>();
+        }
+
         protected class Row
         {
             public RepeaterItem Item;
@@ -23,7 +32,7 @@ namespace FormPlugin_AffiliatePatient
 
         protected abstract Repeater Rows { get; }
 
-        /// <summary>The IDs of a row's text boxes.</summary>
+        /// <summary>The IDs of a row's text boxes: "txt" and the name of the field, which is "fld" and that name.</summary>
         protected abstract string[] Boxes { get; }
 
         private List<string[]> Originals
@@ -39,7 +48,7 @@ namespace FormPlugin_AffiliatePatient
             Rows.DataBind();
         }
 
-        protected IEnumerable<Row> ReadRows()
+        private IEnumerable<Row> ReadRows()
         {
             foreach (RepeaterItem item in Rows.Items)
             {
@@ -56,10 +65,24 @@ namespace FormPlugin_AffiliatePatient
             }
         }
 
-        /// <summary>The rows to check before a save: those kept, less a blank row left blank.</summary>
-        protected IEnumerable<Row> RowsToCheck()
+        /// <summary>Sorts the changed rows, each made into an item, into the changes.</summary>
+        protected TChanges GetChanges<TChanges, T>(Func<Row, T> item) where TChanges : Changes<T>, new()
         {
-            return ReadRows().Where(r => !r.Removed && (r.ID != 0 || r.Changed));
+            var changes = new TChanges();
+            foreach (var row in ReadRows().Where(r => r.Changed))
+                (row.ID == 0 ? changes.Added : row.Removed ? changes.Deleted : changes.Updated).Add(item(row));
+            return changes;
+        }
+
+        /// <summary>Checks the named box of each row kept, less a blank row left blank.</summary>
+        protected void EnsureFilledIn(FormInputManager manager, string name, string requiredMessage,
+            string pattern = null, string patternMessage = null)
+        {
+            foreach (var row in ReadRows().Where(r => !r.Removed && (r.ID != 0 || r.Changed)))
+            {
+                manager.EnsureFilledIn((TextBox)row.Item.FindControl("txt" + name), row.Item.FindControl("fld" + name).ClientID,
+                    requiredMessage, pattern, patternMessage);
+            }
         }
     }
 }
