@@ -124,8 +124,7 @@ namespace MediaFuture.Web
     {
         public static void SelectListItemByValue(ListControl list, string text, string value)
         {
-            var item = list.Items.FindByValue(value);
-            if (item != null)
+            if (list.Items.FindByValue(value) != null)
                 list.SelectedValue = value;
         }
     }
