@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.Entity.Core.Common.CommandTrees;
 using System.Data.Entity.Core.Metadata.Edm;
-using System.Globalization;
 using System.Linq;
 
 namespace MySql.Data.MySqlClient
@@ -126,13 +125,8 @@ namespace MySql.Data.MySqlClient
         private static readonly Dictionary<DbExpressionKind, string> Operators = new Dictionary<DbExpressionKind, string>
         {
             { DbExpressionKind.Equals, " = " },
-            { DbExpressionKind.NotEquals, " <> " },
-            { DbExpressionKind.LessThan, " < " },
-            { DbExpressionKind.LessThanOrEquals, " <= " },
             { DbExpressionKind.GreaterThan, " > " },
-            { DbExpressionKind.GreaterThanOrEquals, " >= " },
             { DbExpressionKind.And, " AND " },
-            { DbExpressionKind.Or, " OR " },
         };
 
         /// <summary>A scalar expression.</summary>
@@ -160,16 +154,12 @@ namespace MySql.Data.MySqlClient
                     return (_NoAlias ? "" : Quote(variable.VariableName) + ".") + Quote(property.Property.Name);
                 case DbExpressionKind.Not:
                     return "(NOT " + Sql(((DbNotExpression)e).Argument) + ")";
-                case DbExpressionKind.IsNull:
-                    return "(" + Sql(((DbIsNullExpression)e).Argument) + " IS NULL)";
                 case DbExpressionKind.Case:
                     var cases = (DbCaseExpression)e;
                     return "(CASE" + string.Concat(cases.When.Zip(cases.Then, (w, t) => " WHEN " + Sql(w) + " THEN " + Sql(t)))
                         + " ELSE " + Sql(cases.Else) + " END)";
                 case DbExpressionKind.IsEmpty:
                     return "(NOT EXISTS (" + Select(((DbIsEmptyExpression)e).Argument) + "))";
-                case DbExpressionKind.Element:
-                    return "(" + Select(((DbElementExpression)e).Argument) + ")";
                 default:
                     return "(" + Select(e) + ")";
             }
@@ -183,13 +173,11 @@ namespace MySql.Data.MySqlClient
                 _Command.Parameters.AddWithValue(name, value);
                 return name;
             }
-            var text = value as string;
-            var bytes = value as byte[];
-            if (text != null)
+            if (value is string text)
                 return "'" + text.Replace("\\", "\\\\").Replace("'", "''") + "'";
-            if (bytes != null)
+            if (value is byte[] bytes)
                 return "0x" + string.Concat(bytes.Select(b => b.ToString("X2")));
-            return Convert.ToString(value, CultureInfo.InvariantCulture);
+            throw new NotSupportedException("A value of " + value.GetType().Name + " in a migration is not supported.");
         }
     }
 }
