@@ -8,6 +8,7 @@ using System.Data.Entity.Migrations.Model;
 using System.Data.Entity.Migrations.Sql;
 using System.Linq;
 using MySql.Data.MySqlClient;
+using static MySql.Data.MySqlClient.MySqlSqlGenerator;
 
 namespace MySql.Data.Entity
 {
@@ -48,11 +49,6 @@ namespace MySql.Data.Entity
                 default:
                     throw new NotSupportedException("The migration operation " + operation.GetType().Name + " is not supported.");
             }
-        }
-
-        private static string Quote(string name)
-        {
-            return "`" + name.Replace("`", "``") + "`";
         }
 
         /// <summary>The table's name without EF's schema prefix such as "dbo.".</summary>

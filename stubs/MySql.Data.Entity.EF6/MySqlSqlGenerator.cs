@@ -48,21 +48,25 @@ namespace MySql.Data.MySqlClient
             throw new NotSupportedException("The command tree " + tree.GetType().Name + " is not supported.");
         }
 
-        private static string Quote(string name)
+        internal static string Quote(string name)
         {
             return "`" + name.Replace("`", "``") + "`";
         }
 
         private static string Table(DbExpressionBinding target)
         {
-            var set = ((DbScanExpression)target.Expression).Target;
-            return Quote(set.Table ?? set.Name);
+            return Table((DbScanExpression)target.Expression);
+        }
+
+        private static string Table(DbScanExpression scan)
+        {
+            return Quote(scan.Target.Table ?? scan.Target.Name);
         }
 
         private string From(DbExpression input, string variableName)
         {
             var scan = input as DbScanExpression;
-            return (scan != null ? Quote(scan.Target.Table ?? scan.Target.Name) : "(" + Select(input) + ")") + " AS " + Quote(variableName);
+            return (scan != null ? Table(scan) : "(" + Select(input) + ")") + " AS " + Quote(variableName);
         }
 
         private string From(DbExpressionBinding binding)
