@@ -493,6 +493,13 @@ namespace FormPlugin_AffiliatePatient
                 using (var unitOfWork = new UnitOfWorkScope())
                 {
                     patientRecord = unitOfWork.DbContext.AffiliatePatients.Where(x => x.PatientID == PatientID).FirstOrDefault();
+                    // A patient saved without an affiliate record gets one now.
+                    if (patientRecord == null)
+                    {
+                        patientRecord = unitOfWork.DbContext.Create<AffiliatePatient>();
+                        patientRecord.PatientID = PatientID;
+                        unitOfWork.DbContext.Add(patientRecord);
+                    }
                     // Ensures that the patient id is set correctly
                     this.PatientID = patientRecord.PatientID;
 

@@ -32,8 +32,8 @@ namespace FormPlugin_AffiliatePatient
         {
             using (var Scope = new UnitOfWorkScope())
             {
-                // Stays null when the assembly row already exists, so document types added on a
-                // later run get no PAssembly link.
+                // Set below, from the new row or from the one saved on an earlier run, so the
+                // document types added later get their PAssembly link.
                 var PAssemblyRecord = (PAssembly)null;
                 // The namespace string is the key for the installed plugin; the property spelling
                 // follows the model.
@@ -59,6 +59,8 @@ namespace FormPlugin_AffiliatePatient
                     // later.
                     Scope.SaveChanges();
                 }
+                else
+                    PAssemblyRecord = Scope.DbContext.PAssemblys.First(p => p.Namespece == "FormPlugin_AffiliatePatient");
                 //add to document list
                 List<DocumentType> checkList = Scope.DbContext.DocumentTypes.ToList();
                 // Filtering happens in memory after loading every document type.

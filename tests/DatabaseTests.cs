@@ -13,6 +13,9 @@ namespace FormPlugin_AffiliatePatient.Tests
         public void InstallRegistersThePluginOnceHoweverOftenItLoads()
         {
             Get("Plugins/AffiliateProtocol/Install.aspx");
+            // The assembly row stays; the document types come back linked to it.
+            Scalar("DELETE FROM soeaffiliatepatient.documenttype WHERE GUID = @p0", "05b479b3-1e94-40a5-ad19-d6586f41763b");
+            Get("Plugins/AffiliateProtocol/Install.aspx");
             Assert.Contains("is installed", Get("Plugins/AffiliateProtocol/Install.aspx").Html);
 
             Assert.Equal("FormPlugin-AffiliatePatient.dll|fpAffiliatePatientDbContext|AffiliatePatientForm", Scalar(

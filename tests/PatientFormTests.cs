@@ -165,6 +165,12 @@ namespace FormPlugin_AffiliatePatient.Tests
             Assert.Equal("New Carrier", saved.Text("lblInsuranceCarrier"));
             Assert.DoesNotContain("addDashRow", saved.Html);
             Assert.Equal("New Carrier", Scalar("SELECT InsuranceCarrier FROM soeaffiliatepatient.affiliatepatient WHERE PatientID = @p0", patientID));
+
+            // A patient without an affiliate row gets one on its next save.
+            Scalar("DELETE FROM soeaffiliatepatient.affiliatepatient WHERE PatientID = @p0", patientID);
+            saved = saved.Click("btnEdit").Click("btnSubmit", "txtInsuranceCarrier", "Third Carrier");
+            Assert.Equal("Third Carrier", saved.Text("lblInsuranceCarrier"));
+            Assert.Equal("Third Carrier", Scalar("SELECT InsuranceCarrier FROM soeaffiliatepatient.affiliatepatient WHERE PatientID = @p0", patientID));
         }
 
         [Fact]
