@@ -32,12 +32,11 @@ namespace FormPlugin_AffiliatePatient
         {
             using (var Scope = new UnitOfWorkScope())
             {
-                // Set below, from the new row or from the one saved on an earlier run, so the
-                // document types added later get their PAssembly link.
-                var PAssemblyRecord = (PAssembly)null;
                 // The namespace string is the key for the installed plugin; the property spelling
-                // follows the model.
-                if (!Scope.DbContext.PAssemblys.Any(p => p.Namespece == "FormPlugin_AffiliatePatient"))
+                // follows the model. A row saved on an earlier run links the document types added
+                // below.
+                var PAssemblyRecord = Scope.DbContext.PAssemblys.FirstOrDefault(p => p.Namespece == "FormPlugin_AffiliatePatient");
+                if (PAssemblyRecord == null)
                 {
                     PAssemblyRecord = new PAssembly()
                     {
@@ -59,8 +58,6 @@ namespace FormPlugin_AffiliatePatient
                     // later.
                     Scope.SaveChanges();
                 }
-                else
-                    PAssemblyRecord = Scope.DbContext.PAssemblys.First(p => p.Namespece == "FormPlugin_AffiliatePatient");
                 //add to document list
                 List<DocumentType> checkList = Scope.DbContext.DocumentTypes.ToList();
                 // Filtering happens in memory after loading every document type.
