@@ -8,13 +8,14 @@ namespace FormPlugin_AffiliatePatient.Tests
     public class DatabaseTests
     {
         private const string Initial = "201410011200000_InitialCreate";
+        private const string DocGUID = "05b479b3-1e94-40a5-ad19-d6586f41763b";
 
         [Fact]
         public void InstallRegistersThePluginOnceHoweverOftenItLoads()
         {
             Get("Plugins/AffiliateProtocol/Install.aspx");
             // The assembly row stays; the document types come back linked to it.
-            Scalar("DELETE FROM soeaffiliatepatient.documenttype WHERE GUID = @p0", "05b479b3-1e94-40a5-ad19-d6586f41763b");
+            Scalar("DELETE FROM soeaffiliatepatient.documenttype WHERE GUID = @p0", DocGUID);
             Get("Plugins/AffiliateProtocol/Install.aspx");
             Assert.Contains("is installed", Get("Plugins/AffiliateProtocol/Install.aspx").Html);
 
@@ -23,7 +24,7 @@ namespace FormPlugin_AffiliatePatient.Tests
             Assert.Equal("Patient.PatientID=AffiliatePatient.PatientID", Scalar(
                 "SELECT GROUP_CONCAT(CONCAT(Table1, '.', Table1Field, '=', Table2, '.', Table2Field)) FROM soeaffiliatepatient.prelationship"));
             Assert.Equal("Root,Site", Scalar("SELECT GROUP_CONCAT(ParentIDType ORDER BY ParentIDType) FROM soeaffiliatepatient.documenttype"
-                + " WHERE GUID = @p0 AND isPlugin AND PAssembly_PAssemblyID IS NOT NULL", "05b479b3-1e94-40a5-ad19-d6586f41763b"));
+                + " WHERE GUID = @p0 AND isPlugin AND PAssembly_PAssemblyID IS NOT NULL", DocGUID));
         }
 
         [Fact]
