@@ -172,8 +172,8 @@ namespace FormPlugin_AffiliatePatient
                 this.LoadUserSites(null);
                 UpdateControls();
 
-                AddressesControl.LoadAddresses((ICollection<Address>)null, 0);
-                PhoneNumbersControl.LoadPhoneNumbers((ICollection<PhoneNumber>)null, 0);
+                AddressesControl.LoadAddresses(null, 0);
+                PhoneNumbersControl.LoadPhoneNumbers(null, 0);
             }
 
             LoadSpecialties();
@@ -739,8 +739,7 @@ namespace FormPlugin_AffiliatePatient
             // the changes.
             foreach (PhoneNumber p in changes.Deleted)
             {
-                PhoneNumber phoneNumber = p;
-                unitOfWork.DbContext.RemoveByID<PhoneNumber>(phoneNumber.PhoneNumberID);
+                unitOfWork.DbContext.RemoveByID<PhoneNumber>(p.PhoneNumberID);
             }
             foreach (PhoneNumber p in changes.Updated)
             {
@@ -751,8 +750,7 @@ namespace FormPlugin_AffiliatePatient
             }
             foreach (PhoneNumber p in changes.Added)
             {
-                PhoneNumber phoneNumber = p;
-                patient.PhoneNumbers.Add(phoneNumber);
+                patient.PhoneNumbers.Add(p);
             }
         }
 
@@ -762,8 +760,7 @@ namespace FormPlugin_AffiliatePatient
             AddressesControl.AddressChanges changes = AddressesControl.GetAddressChanges();
             foreach (Address ad in changes.Deleted)
             {
-                Address address = ad;
-                unitOfWork.DbContext.RemoveByID<Address>(address.AddressID);
+                unitOfWork.DbContext.RemoveByID<Address>(ad.AddressID);
             }
             foreach (Address ad in changes.Updated)
             {
@@ -779,8 +776,7 @@ namespace FormPlugin_AffiliatePatient
             }
             foreach (Address ad in changes.Added)
             {
-                Address address = ad;
-                patient.Addresses.Add(address);
+                patient.Addresses.Add(ad);
             }
         }
 
