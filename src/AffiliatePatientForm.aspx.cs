@@ -833,17 +833,17 @@ namespace FormPlugin_AffiliatePatient
 
             using (var unitOfWork = new UnitOfWorkScope())
             {
-                AffiliatePatient patient = unitOfWork.DbContext.AffiliatePatients.Where(a => a.PatientID == PatientID).FirstOrDefault();
-                if (patient != null)
+                AffiliatePatient patientRecord = unitOfWork.DbContext.AffiliatePatients.Where(a => a.PatientID == PatientID).FirstOrDefault();
+                if (patientRecord != null)
                 {
-                    lblEmployer.Text = txtEmployer.Text = patient.Employer;
-                    lblInsuranceBin.Text = txtInsuranceBin.Text = patient.InsuranceBin;
-                    lblInsuranceCarrier.Text = txtInsuranceCarrier.Text = patient.InsuranceCarrier;
-                    lblInsuranceGroup.Text = txtInsuranceGroup.Text = patient.InsuranceGroup;
-                    lblInsurancePhone.Text = txtInsurancePhone.Text = patient.InsurancePhone;
-                    lblInsuranceMemberID.Text = txtInsuranceMemberID.Text = patient.InsuranceMemberID;
-                    lblInsurancePCN.Text = txtInsurancePCN.Text = patient.InsurancePCN;
-                    lblPersonalRelationshipCode.Text = txtPersonalRelationshipCode.Text = patient.PersonalRelationshipCode;
+                    lblEmployer.Text = txtEmployer.Text = patientRecord.Employer;
+                    lblInsuranceBin.Text = txtInsuranceBin.Text = patientRecord.InsuranceBin;
+                    lblInsuranceCarrier.Text = txtInsuranceCarrier.Text = patientRecord.InsuranceCarrier;
+                    lblInsuranceGroup.Text = txtInsuranceGroup.Text = patientRecord.InsuranceGroup;
+                    lblInsurancePhone.Text = txtInsurancePhone.Text = patientRecord.InsurancePhone;
+                    lblInsuranceMemberID.Text = txtInsuranceMemberID.Text = patientRecord.InsuranceMemberID;
+                    lblInsurancePCN.Text = txtInsurancePCN.Text = patientRecord.InsurancePCN;
+                    lblPersonalRelationshipCode.Text = txtPersonalRelationshipCode.Text = patientRecord.PersonalRelationshipCode;
                 }
             }
         }
@@ -878,8 +878,8 @@ namespace FormPlugin_AffiliatePatient
             lstSpecialty.DataBind();
 
             // Put up some defaults
-            var b = string.IsNullOrEmpty(variation) ? "--Choose a Specialty--" : "--Choose an " + variation + "--";
-            lstSpecialty.Items.Insert(0, new ListItem(b, "0"));
+            var placeholder = string.IsNullOrEmpty(variation) ? "--Choose a Specialty--" : "--Choose an " + variation + "--";
+            lstSpecialty.Items.Insert(0, new ListItem(placeholder, "0"));
             if (lstSpecialty.Items.Count == 2)
             {
                 lstSpecialty.SelectedIndex = 1;

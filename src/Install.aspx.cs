@@ -61,11 +61,11 @@ namespace FormPlugin_AffiliatePatient
                 //add to document list
                 List<DocumentType> checkList = Scope.DbContext.DocumentTypes.ToList();
                 // Filtering happens in memory after loading every document type.
-                var temp = checkList.Where(u => u.GUID == DocGUID).ToList();
+                var installedDocTypes = checkList.Where(u => u.GUID == DocGUID).ToList();
 
                 // One existing row with this GUID skips both inserts, so a half-installed pair is
                 // never completed.
-                if (temp.Count <= 0)
+                if (installedDocTypes.Count <= 0)
                 {
                     var parentDocType = new DocumentType();
                     parentDocType.CreatedDt = parentDocType.UpdatedDt = DateTime.Now;
